@@ -29,6 +29,8 @@ namespace P3DWX
         private readonly List<WxGridListStruct> _wxGridListAllPts = new List<WxGridListStruct>();
         private float _maxSurfaceVis = 30;
         private float _maxUpperVis = 100;
+        private string _metarESource = "http://aviationweather.gov/data/cache/metars.cache.csv.gz";
+        private string _gfsSource = "http://nomads.ncep.noaa.gov/cgi-bin/filter_gfs_1p00.pl?file=gfs.t";
         private readonly List<string> _createdWxGridPts = new List<string>();
         private readonly List<string> _newWxGridPts = new List<string>();
         private List<WxStruct> _wxAll = new List<WxStruct>();
@@ -95,6 +97,18 @@ namespace P3DWX
         {
             get => _maxUpperVis;
             set => _maxUpperVis = value;
+        }
+
+        public string MetarESource
+        {
+            get => _metarESource;
+            set => _metarESource = value;
+        }
+
+        public string GfsSource
+        {
+            get => _gfsSource;
+            set => _gfsSource = value;
         }
 
         public List<WxStruct> WxAll
@@ -1208,8 +1222,6 @@ namespace P3DWX
             List<double[]> wxPoints = new List<double[]>();
             string noaaMetarZip = Path.GetTempPath() + "noaa.metar.csv.gz";
             string noaaGfsZip = Path.GetTempPath() + "noaa.gfs.grib2";
-            string metarESource = "http://aviationweather.gov/data/cache/metars.cache.csv.gz";
-            string gfsSource = "http://nomads.ncep.noaa.gov/cgi-bin/filter_gfs_1p00.pl?file=gfs.t";
             string gfsSource2 = "z.pgrb2.1p00.f";
             string gfsVariables = "&lev_surface=on&lev_mean_sea_level=on&lev_1000_mb=on&lev_100_mb=on&lev_10_m_above_ground=on&lev_150_mb=on&lev_200_mb=on&lev_250_mb=on&lev_2_m_above_ground=on&lev_300_mb=on&lev_350_mb=on&lev_40_mb=on&lev_450_mb=on&lev_50_mb=on&lev_550_mb=on&lev_600_mb=on&lev_650_mb=on&lev_70_mb=on&lev_750_mb=on&lev_800_mb=on&lev_850_mb=on&lev_900_mb=on&lev_950_mb=on&lev_975_mb=on&lev_high_cloud_layer=on&lev_low_cloud_layer=on&lev_middle_cloud_layer=on&var_DPT=on&var_PRMSL=on&var_HGT=on&var_TMP=on&var_UGRD=on&var_VGRD=on&var_VIS=on&var_HCDC=on&var_LCDC=on&var_MCDC=on&var_CAPE=on&var_CIN=on&var_LFTX=on&var_PRATE=on&var_CRAIN=on&var_CSNOW=on";
             string gfsSubRegion;
@@ -1299,7 +1311,7 @@ namespace P3DWX
                 {
                     using (WebClient gribDownload = new WebClient())
                     {
-                        gribDownload.DownloadFile(gfsSource + gribDatetimeHour + gfsSource2 + gribTime + gfsVariables + gfsSubRegion + gfsDir + gribDay + "/" + gribDatetimeHour + "/atmos", noaaGfsZip);
+                        gribDownload.DownloadFile(_gfsSource + gribDatetimeHour + gfsSource2 + gribTime + gfsVariables + gfsSubRegion + gfsDir + gribDay + "/" + gribDatetimeHour + "/atmos", noaaGfsZip);
                     }
 
                     gribLatestTime = (gribDay + gribDatetimeHour + gribTime);
@@ -1503,7 +1515,7 @@ namespace P3DWX
                 {
                     using (WebClient metarEDownload = new WebClient())
                     {
-                        metarEDownload.DownloadFile(metarESource, noaaMetarZip);
+                        metarEDownload.DownloadFile(_metarESource, noaaMetarZip);
                     }
 
                     metarLatestTime = (_datetime.ToString("yyyy-MM-ddTHH:mm:ss'Z'"));

@@ -43,11 +43,13 @@ namespace Seaware.GribCS.Grib2
                 long pos = start + 16;
                 while (pos + 4 <= end)
                 {
-                    byte[] head = Grib2Section.ReadAt(_stream, pos, 5);
-                    if (Encoding.ASCII.GetString(head, 0, 4) == "7777")
+                    byte[] head = Grib2Section.ReadAt(_stream, pos, 4);
+                    if (Encoding.ASCII.GetString(head) == "7777")
                     {
                         break;
                     }
+
+                    head = Grib2Section.ReadAt(_stream, pos, 5);
 
                     if (head[4] == 3)
                     {
