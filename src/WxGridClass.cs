@@ -175,6 +175,7 @@ namespace P3DWX
                 outputstring += WxGridInterpolate(aclat, aclon, radius, clearGrid);
 
                 WxGridSky(WxGrid);
+                WxGridSkySmooth(WxGrid);
                 WxGridVis(WxGrid);
                 WxGridVisSmooth(WxGrid);
                 WxGridString(WxGrid);
@@ -1051,7 +1052,7 @@ namespace P3DWX
                     else
                     {
                         int transitionalarr_dir = 360 - GeoClass.BearingDiff(abovearr[2], belowarr[2]);
-                        ardir = GeoClass.BearingAdd(abovearr[2], (int)Math.Round((double)(_aloftlevelsSimu[i] - belowarr[0]) / (abovearr[0] - belowarr[0]) * transitionalarr_dir));
+                        ardir = GeoClass.BearingSub(belowarr[2], (int)Math.Round((double)(_aloftlevelsSimu[i] - belowarr[0]) / (abovearr[0] - belowarr[0]) * transitionalarr_dir));
                     }
                 }
 
