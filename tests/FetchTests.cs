@@ -34,14 +34,17 @@ namespace P3DWX.Tests
 
         public string Server { get; }
 
+        public static void PointAt(WxGridClass wxGrid, string server)
+        {
+            wxGrid.MetarESource = server + "/data/cache/metars.cache.csv.gz";
+            wxGrid.GfsSource = server + "/cgi-bin/filter_gfs_1p00.pl?file=gfs.t";
+        }
+
         public WxGridClass NewWxGrid(DateTime datetime)
         {
-            return new WxGridClass()
-            {
-                Datetime = datetime,
-                MetarESource = Server + "/data/cache/metars.cache.csv.gz",
-                GfsSource = Server + "/cgi-bin/filter_gfs_1p00.pl?file=gfs.t",
-            };
+            WxGridClass wxGrid = new WxGridClass() { Datetime = datetime };
+            PointAt(wxGrid, Server);
+            return wxGrid;
         }
 
         public void Dispose()
@@ -74,6 +77,7 @@ namespace P3DWX.Tests
     // FetchWxData writes fixed temp files: these tests share one class so that they run one after another
     public class FetchTests : IClassFixture<NoaaServerFixture>
     {
+        private const string NoServer = "http://127.0.0.1:1";
         private readonly NoaaServerFixture server;
 
         public FetchTests(NoaaServerFixture server)
@@ -95,8 +99,7 @@ namespace P3DWX.Tests
             Assert.Equal(twoDaysAgo.ToString("yyyyMMdd") + "06006", wxGrid.gribLatestTime);
 
             // What it already has is not downloaded again
-            wxGrid.MetarESource = "http://127.0.0.1:1/metars.cache.csv.gz";
-            wxGrid.GfsSource = "http://127.0.0.1:1/filter_gfs_1p00.pl?file=gfs.t";
+            NoaaServerFixture.PointAt(wxGrid, NoServer);
             Assert.True(wxGrid.FetchWxData(50, 8, 100));
 
             wxGrid = server.NewWxGrid(DateTime.UtcNow.AddDays(-12));
@@ -108,8 +111,7 @@ namespace P3DWX.Tests
         public void FetchWxDataFailsWhenNoServerAnswers()
         {
             WxGridClass wxGrid = server.NewWxGrid(DateTime.UtcNow);
-            wxGrid.MetarESource = "http://127.0.0.1:1/metars.cache.csv.gz";
-            wxGrid.GfsSource = "http://127.0.0.1:1/filter_gfs_1p00.pl?file=gfs.t";
+            NoaaServerFixture.PointAt(wxGrid, NoServer);
 
             Assert.False(wxGrid.FetchWxData(50, 8, 100));
         }
