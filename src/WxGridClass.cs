@@ -4,6 +4,7 @@ namespace P3DWX
     using System.Collections;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
@@ -857,7 +858,7 @@ namespace P3DWX
                             visPointMinMax = 1;
                         }
 
-                        wxSimString += visPointMinMax.ToString() + "/10SM&B" + visPointMult.ToString() + "&D" + visPointHeight.ToString() + " ";
+                        wxSimString += visPointMinMax.ToString() + "/10SM&B" + visPointMult.ToString(CultureInfo.InvariantCulture) + "&D" + visPointHeight.ToString() + " ";
                         visMultiplier = visPointMult;
                         visMemoryHeight = visPointHeight;
                     }
@@ -879,7 +880,7 @@ namespace P3DWX
                     {
                         if (wxAloftSimu[arlvlsim][0] - (wRow.elevation_m * 0.0328084) > 2)
                         {
-                            wxSimString += " " + wxAloftSimu[arlvlsim][0].ToString() + " " + wxAloftSimu[arlvlsim][1].ToString() + " " + wxAloftSimu[arlvlsim][2].ToString() + " " + wxAloftSimu[arlvlsim][3].ToString() + " |";
+                            wxSimString += " " + wxAloftSimu[arlvlsim][0].ToString() + " " + wxAloftSimu[arlvlsim][1].ToString(CultureInfo.InvariantCulture) + " " + wxAloftSimu[arlvlsim][2].ToString() + " " + wxAloftSimu[arlvlsim][3].ToString() + " |";
                         }
                     }
 
@@ -1230,10 +1231,10 @@ namespace P3DWX
             {
                 if (aclat <= 85)
                 {
-                    gfsSubRegion = "&subregion=&toplat=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(0), radius).lat).ToString() +
-                    "&rightlon=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(90), radius).lon).ToString() +
-                    "&bottomlat=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(180), radius).lat).ToString() +
-                    "&leftlon=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(270), radius).lon).ToString();
+                    gfsSubRegion = "&subregion=&toplat=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(0), radius).lat).ToString(CultureInfo.InvariantCulture) +
+                    "&rightlon=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(90), radius).lon).ToString(CultureInfo.InvariantCulture) +
+                    "&bottomlat=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(180), radius).lat).ToString(CultureInfo.InvariantCulture) +
+                    "&leftlon=" + ((float)GeoClass.PointAtDistance(new GeoClass.Coord() { lat = aclat, lon = aclon }, GeoClass.ToRad(270), radius).lon).ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -1266,7 +1267,7 @@ namespace P3DWX
                     gribDatetimeSum = 0;
                 }
 
-                gribDay = gribDatetime.Date.ToString("yyyyMMdd");
+                gribDay = gribDatetime.Date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 gribDatetimeHour = (((gribDatetime.Hour / 6) * 6)).ToString().PadLeft(2, '0');
                 gribTime = ((gribDatetimeSum + (_datetime.Hour / 3 * 3)) - ((_datetime.Hour / 6) * 6)).ToString().PadLeft(3, '0');
             }
@@ -1291,7 +1292,7 @@ namespace P3DWX
                 {
                     gribDatetimeHour = "18";
                     DateTime hlpdt = _datetime.AddDays(-1);
-                    gribDay = hlpdt.ToString("yyyyMMdd");
+                    gribDay = hlpdt.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 }
 
                 DateTime todaydt = DateTime.UtcNow;
@@ -1299,7 +1300,7 @@ namespace P3DWX
                 {
                     todaydt = DateTime.UtcNow;
                     todaydt = todaydt.AddDays(-9);
-                    gribDay = todaydt.ToString("yyyyMMdd");
+                    gribDay = todaydt.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 }
 
                 gribTime = "006";
@@ -1331,7 +1332,7 @@ namespace P3DWX
 
                     int coordoye = 0;
                     int coordo2 = 0;
-                    double coordol2 = (g2Rec.GDS.Lo2 > 180 && g2Rec.GDS.Lo1 <= 180) ? g2Rec.GDS.Lo2 : (((g2Rec.GDS.Lo2 + 180) % 360) - 180);
+                    double coordol2 = (g2Rec.GDS.Lo2 >= 180 && g2Rec.GDS.Lo1 < 180) ? g2Rec.GDS.Lo2 : (((g2Rec.GDS.Lo2 + 180) % 360) - 180);
                     if (g2Rec.Is.Discipline == 0)
                     {
                         for (double lat = g2Rec.GDS.La1; lat <= g2Rec.GDS.La2; lat += g2Rec.GDS.Dy)
@@ -1339,7 +1340,7 @@ namespace P3DWX
                             double lon = ((g2Rec.GDS.Lo1 + 180) % 360) - 180;
                             while (lon <= coordol2)
                             {
-                                double lon2 = (g2Rec.GDS.Lo2 > 180 && g2Rec.GDS.Lo1 <= 180) ? (((lon + 180) % 360) - 180) : lon;
+                                double lon2 = (g2Rec.GDS.Lo2 >= 180 && g2Rec.GDS.Lo1 < 180) ? (((lon + 180) % 360) - 180) : lon;
                                 if (GeoClass.Dist(aclat, aclon, lat, lon2) <= radius)
                                 {
                                     if (!coordocalc)
@@ -1366,9 +1367,9 @@ namespace P3DWX
                 }
 
                 stream.Close();
-                DateTime gribTime2 = DateTime.ParseExact(gribDay + gribDatetimeHour, "yyyyMMddHH", null);
+                DateTime gribTime2 = DateTime.ParseExact(gribDay + gribDatetimeHour, "yyyyMMddHH", CultureInfo.InvariantCulture);
                 gribTime2 = gribTime2.AddHours(Convert.ToDouble(gribTime));
-                string gribTime3 = gribTime2.ToString("yyyy-MM-ddTHH:mm:ss'Z'");
+                string gribTime3 = gribTime2.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
                 WxStruct[] wxGribCs = new WxStruct[wxPoints.Count];
 
                 System.Threading.Tasks.Parallel.ForEach(Partitioner.Create(0, wxGribCs.Length), range =>
@@ -1497,9 +1498,9 @@ namespace P3DWX
                             }
 
                             wxRow.sky_condition = wxRow.sky_condition.Trim();
-                            while (wxRow.sky_condition.Contains(" ") && int.Parse(wxRow.sky_condition.Substring(3, 3)) >= int.Parse(wxRow.sky_condition.Substring(wxRow.sky_condition.IndexOf(" ") + 4, 3)))
+                            while (wxRow.sky_condition.Contains(" ") && int.Parse(wxRow.sky_condition.Substring(3, 3)) >= int.Parse(wxRow.sky_condition.Substring(wxRow.sky_condition.IndexOf(' ') + 4, 3)))
                             {
-                                wxRow.sky_condition = wxRow.sky_condition.Remove(0, wxRow.sky_condition.IndexOf(" ") + 1);
+                                wxRow.sky_condition = wxRow.sky_condition.Remove(0, wxRow.sky_condition.IndexOf(' ') + 1);
                             }
 
                             wxRow.raw_text = wxRow.station_id + " " + DateTime.UtcNow.ToString("ddHHmmZ") + " " + string.Format("{0:000}", wxRow.wind_dir_degrees) + string.Format("{0:00}", wxRow.wind_speed_kt) + "KT " + Math.Round(wxRow.visibility_statute_mi) + "SM " + (wxRow.wx_string == string.Empty ? string.Empty : wxRow.wx_string + " ") + (wxRow.sky_condition == string.Empty ? string.Empty : wxRow.sky_condition + " ") + string.Format("{0:00}", wxRow.temp_c) + "/" + string.Format("{0:00}", wxRow.dewpoint_c) + " A" + wxRow.altim_in_hg.ToString().Replace(".", string.Empty);
@@ -1512,14 +1513,14 @@ namespace P3DWX
                 wxGribFinal = wxGribCs.ToList();
 
                 // FETCH METAR
-                if (metarLatestTime == default || _datetime.Subtract(DateTime.ParseExact(metarLatestTime, "yyyy-MM-ddTHH:mm:ss'Z'", null)).TotalMinutes > 15)
+                if (metarLatestTime == default || _datetime.Subtract(DateTime.ParseExact(metarLatestTime, "yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture)).TotalMinutes > 15)
                 {
                     using (WebClient metarEDownload = new WebClient())
                     {
                         metarEDownload.DownloadFile(_metarESource, noaaMetarZip);
                     }
 
-                    metarLatestTime = (_datetime.ToString("yyyy-MM-ddTHH:mm:ss'Z'"));
+                    metarLatestTime = (_datetime.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture));
                 }
 
                 StreamReader zippedStreamDecompressed = new StreamReader(new GZipStream(File.OpenRead(noaaMetarZip), CompressionMode.Decompress));
@@ -1540,26 +1541,26 @@ namespace P3DWX
                                 wxRow.station_id = s41[1];
                                 wxRow.raw_text = s41[0];
                                 wxRow.raw_time = s41[2];
-                                wxRow.lat = (float)double.Parse(s41[3]);
-                                wxRow.lon = (float)double.Parse(s41[4]);
+                                wxRow.lat = (float)double.Parse(s41[3], CultureInfo.InvariantCulture);
+                                wxRow.lon = (float)double.Parse(s41[4], CultureInfo.InvariantCulture);
                                 concurrentAllRows.Enqueue(wxRow);
 
                                 if (GeoClass.Dist(aclat, aclon, wxRow.lat, wxRow.lon) <= radius)
                                 {
-                                    wxRow.temp_c = Convert.ToInt32(double.Parse(s41[5]));
-                                    wxRow.dewpoint_c = Convert.ToInt32(double.Parse(s41[6]));
+                                    wxRow.temp_c = Convert.ToInt32(double.Parse(s41[5], CultureInfo.InvariantCulture));
+                                    wxRow.dewpoint_c = Convert.ToInt32(double.Parse(s41[6], CultureInfo.InvariantCulture));
                                     wxRow.wind_vrb = s41[7] == "VRB";
                                     wxRow.wind_dir_degrees = !wxRow.wind_vrb ? int.Parse(s41[7]) : 0;
                                     wxRow.wind_speed_kt = s41[8] != string.Empty ? int.Parse(s41[8]) : 0;
-                                    wxRow.humidity = (int)Math.Round(6.112 * Math.Exp(17.62 * double.Parse(s41[6]) / (243.12 + double.Parse(s41[6]))) / (6.112 * Math.Exp(17.62 * double.Parse(s41[5]) / (243.12 + double.Parse(s41[5])))) * 100, 0);
+                                    wxRow.humidity = (int)Math.Round(6.112 * Math.Exp(17.62 * double.Parse(s41[6], CultureInfo.InvariantCulture) / (243.12 + double.Parse(s41[6], CultureInfo.InvariantCulture))) / (6.112 * Math.Exp(17.62 * double.Parse(s41[5], CultureInfo.InvariantCulture) / (243.12 + double.Parse(s41[5], CultureInfo.InvariantCulture)))) * 100, 0);
 
                                     // Add variance to metar
                                     Match varsMatch = Regex.Match(wxRow.raw_text, @"\b(\d\d\d)V(\d\d\d)\b");
                                     wxRow.wind_variance = varsMatch.Success ? GeoClass.BearingDiffAbs(int.Parse(varsMatch.Groups[1].Value), int.Parse(varsMatch.Groups[2].Value)) : 0;
 
                                     wxRow.wind_gusts = s41[9] != string.Empty ? int.Parse(s41[9]) : 0;
-                                    wxRow.visibility_statute_mi = s41[10].Contains("+") ? _maxSurfaceVis : Math.Min((float)double.Parse(s41[10]), _maxSurfaceVis);
-                                    wxRow.altim_in_hg = (float)double.Parse(s41[11]);
+                                    wxRow.visibility_statute_mi = s41[10].Contains("+") ? _maxSurfaceVis : Math.Min((float)double.Parse(s41[10], CultureInfo.InvariantCulture), _maxSurfaceVis);
+                                    wxRow.altim_in_hg = (float)double.Parse(s41[11], CultureInfo.InvariantCulture);
                                     wxRow.wx_string = s41[21];
                                     wxRow.sky_condition = string.Empty;
                                     if (s41[22] != string.Empty)

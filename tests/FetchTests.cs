@@ -1,6 +1,7 @@
 namespace P3DWX.Tests
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Net;
@@ -85,6 +86,20 @@ namespace P3DWX.Tests
             this.server = server;
         }
 
+        private static void InCulture(string name, Action action)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo(name);
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public void FetchWxDataDecodesBothSourcesAndPicksTheGfsRun()
         {
@@ -102,9 +117,18 @@ namespace P3DWX.Tests
             NoaaServerFixture.PointAt(wxGrid, NoServer);
             Assert.True(wxGrid.FetchWxData(50, 8, 100));
 
+            // The run's date is Gregorian whatever the machine's calendar
             wxGrid = server.NewWxGrid(DateTime.UtcNow.AddDays(-12));
-            Assert.True(wxGrid.FetchWxData(50, 8, 100));
+            InCulture("th-TH", () => Assert.True(wxGrid.FetchWxData(50, 8, 100)));
             Assert.StartsWith(DateTime.UtcNow.AddDays(-9).ToString("yyyyMMdd"), wxGrid.gribLatestTime);
+            Assert.StartsWith(DateTime.UtcNow.AddDays(-12).ToString("yyyy-MM-dd"), wxGrid.metarLatestTime);
+
+            // Boxes whose east or west edge is the 180th meridian
+            wxGrid = server.NewWxGrid(DateTime.UtcNow);
+            Assert.True(wxGrid.FetchWxData(-37, 174.8, 250));
+            Assert.Contains(wxGrid.WxGrib, g => g.lon == -180);
+            Assert.True(wxGrid.FetchWxData(0, -176.5, 250));
+            Assert.Equal(wxGrid.WxGrib.Count, wxGrid.WxGrib.Select(g => g.lat + "/" + g.lon).Distinct().Count());
         }
 
         [Fact]
@@ -132,17 +156,25 @@ namespace P3DWX.Tests
             WxGridClass wxGrid = server.NewWxGrid(DateTime.UtcNow);
             wxGrid.Adep = "EDDF";
             wxGrid.Altn = "ZZZZ";
-            Assert.True(wxGrid.FetchWxData(50.03, 8.57, 250));
 
-            string status = wxGrid.WxGridCreate(50.03, 8.57, 80, true);
+            // A machine whose numbers have a decimal comma and a Unicode minus sign, and whose times a dot, reads and writes the same data
+            string status = null;
+            InCulture("fi-FI", () =>
+            {
+                Assert.True(wxGrid.FetchWxData(50.03, 8.57, 250));
+                status = wxGrid.WxGridCreate(50.03, 8.57, 80, true);
+            });
 
             Assert.Contains("EDDF added to grid", status);
             Assert.Contains("ZZZZ not found", status);
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ$", wxGrid.metarLatestTime);
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ$", wxGrid.WxGrib[0].raw_time);
             string p3d = wxGrid.WxGrid.Single(p => p.station_id == "EDDF").p3d;
             Assert.StartsWith("EDDF 24012", p3d);
             Assert.Contains(" 210V270 ", p3d);
             Assert.Contains(" -RA ", p3d);
             Assert.Contains(" 08/06 A2991 @@@ ", p3d);
+            Assert.Contains("&B-1000&D", p3d);
             Assert.All(wxGrid.WxGrid, p => Assert.Matches(@"^\w{4} \d{5}(G\d\d)?KT&D305[NLMH]G .* A\d{4} @@@( \d+ -?\d+ \d+ \d+ \|)+$", p.p3d));
 
             // 90 nm north: EDDF is left behind, the points still inside keep their strings
