@@ -117,7 +117,7 @@ namespace P3DWX.Tests
             NoaaServerFixture.PointAt(wxGrid, NoServer);
             Assert.True(wxGrid.FetchWxData(50, 8, 100));
 
-            // The run's date is Gregorian whatever the machine's calendar
+            // On a Thai machine (Buddhist calendar, a string search that skips spaces) the dates stay Gregorian and the sky layers decode
             wxGrid = server.NewWxGrid(DateTime.UtcNow.AddDays(-12));
             InCulture("th-TH", () => Assert.True(wxGrid.FetchWxData(50, 8, 100)));
             Assert.StartsWith(DateTime.UtcNow.AddDays(-9).ToString("yyyyMMdd"), wxGrid.gribLatestTime);
