@@ -645,8 +645,7 @@ namespace P3DWX
                     _wxGrid[i] = wRow;
                 }
 
-                int tempIncrement = i;
-                i = tempIncrement + 1;
+                i++;
             }
         }
 
@@ -1016,8 +1015,7 @@ namespace P3DWX
         private List<int[]> CreateWindsAloftExt(WxStruct wxRow)
         {
             List<int[]> wxOutput = new List<int[]>();
-            List<int[]> wxSelect = new List<int[]>();
-            wxSelect = wxRow.winds_aloft_grib.Count == 0 ? wxRow.winds_aloft_calc : wxRow.winds_aloft_grib;
+            List<int[]> wxSelect = wxRow.winds_aloft_grib.Count == 0 ? wxRow.winds_aloft_calc : wxRow.winds_aloft_grib;
 
             // Extrapolate the lowest level down to 1000ft
             if (wxSelect[0][0] > 20)
@@ -1058,8 +1056,7 @@ namespace P3DWX
                 }
 
                 wxOutput.Add(new int[] { _aloftlevelsSimu[i], arspeed, ardir, arhumidity });
-                int tempIncrement = i;
-                i = tempIncrement + 1;
+                i++;
             }
 
             return wxOutput;
@@ -1268,7 +1265,7 @@ namespace P3DWX
                 }
 
                 gribDay = gribDatetime.Date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-                gribDatetimeHour = (((gribDatetime.Hour / 6) * 6)).ToString().PadLeft(2, '0');
+                gribDatetimeHour = ((gribDatetime.Hour / 6) * 6).ToString().PadLeft(2, '0');
                 gribTime = ((gribDatetimeSum + (_datetime.Hour / 3 * 3)) - ((_datetime.Hour / 6) * 6)).ToString().PadLeft(3, '0');
             }
             else
@@ -1298,7 +1295,6 @@ namespace P3DWX
                 DateTime todaydt = DateTime.UtcNow;
                 if (todaydt.Subtract(_datetime).TotalDays > 9)
                 {
-                    todaydt = DateTime.UtcNow;
                     todaydt = todaydt.AddDays(-9);
                     gribDay = todaydt.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 }
@@ -1316,7 +1312,7 @@ namespace P3DWX
                         gribDownload.DownloadFile(_gfsSource + gribDatetimeHour + gfsSource2 + gribTime + gfsVariables + gfsSubRegion + gfsDir + gribDay + "/" + gribDatetimeHour + "/atmos", noaaGfsZip);
                     }
 
-                    gribLatestTime = (gribDay + gribDatetimeHour + gribTime);
+                    gribLatestTime = gribDay + gribDatetimeHour + gribTime;
                     gribSubRegion = gfsSubRegion;
                 }
 
@@ -1372,7 +1368,7 @@ namespace P3DWX
                 string gribTime3 = gribTime2.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
                 WxStruct[] wxGribCs = new WxStruct[wxPoints.Count];
 
-                System.Threading.Tasks.Parallel.ForEach(Partitioner.Create(0, wxGribCs.Length), range =>
+                Parallel.ForEach(Partitioner.Create(0, wxGribCs.Length), range =>
                 {
                     for (int i = range.Item1; i < range.Item2; i++)
                         {
@@ -1520,7 +1516,7 @@ namespace P3DWX
                         metarEDownload.DownloadFile(_metarESource, noaaMetarZip);
                     }
 
-                    metarLatestTime = (_datetime.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture));
+                    metarLatestTime = _datetime.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
                 }
 
                 StreamReader zippedStreamDecompressed = new StreamReader(new GZipStream(File.OpenRead(noaaMetarZip), CompressionMode.Decompress));
@@ -1655,9 +1651,8 @@ namespace P3DWX
         {
             for (int i = 0; i < wxData.Count; i++)
             {
-                WxStruct wxRow = new WxStruct();
+                WxStruct wxRow = wxData[i];
                 WxAloftStruct wxAloft = new WxAloftStruct();
-                wxRow = wxData[i];
 
                 wxRow.winds_aloft_grib = new List<int[]>();
                 wxRow.winds_aloft_grib_string = string.Empty;
@@ -1811,21 +1806,16 @@ namespace P3DWX
 
                 // Shift the GRIB cloud levels by the elevation difference to the station
                 double elevDiff = Convert.ToInt32((rndPoint.elevation_m - wx_data0.elevation_m) * 0.0328084);
-                int filelvl;
                 string stflg = rndPoint.cloud_ttlvl.Substring(0, 2);
-                filelvl = Math.Max(0, int.Parse(rndPoint.cloud_ttlvl.Substring(2, 3)) + (int)elevDiff);
+                int filelvl = Math.Max(0, int.Parse(rndPoint.cloud_ttlvl.Substring(2, 3)) + (int)elevDiff);
                 wx_data0.cloud_ttlvl = stflg + filelvl.ToString().PadLeft(3, '0');
                 if (rndPoint.sky_condition != string.Empty && wx_data0.sky_condition.Length > 5)
                 {
                     if (int.Parse(rndPoint.sky_condition.Substring(rndPoint.sky_condition.LastIndexOf(' ') + 1).Substring(3, 3)) > int.Parse(rndPoint.cloud_ttlvl.Substring(2, 3)) &&
                         int.Parse(wx_data0.sky_condition.Substring(wx_data0.sky_condition.LastIndexOf(' ') + 1).Substring(3, 3)) <= int.Parse(wx_data0.cloud_ttlvl.Substring(2, 3)))
                     {
-                        string skyjoin = wx_data0.sky_condition;
-                        string skysep = " ";
-                        string skyjoin1 = rndPoint.sky_condition.Substring(rndPoint.sky_condition.Length - 6, 3);
                         filelvl = Math.Max(0, int.Parse(rndPoint.sky_condition.Substring(rndPoint.sky_condition.Length - 3, 3)) + (int)elevDiff);
-                        string skyjoin2 = filelvl.ToString().PadLeft(3, '0');
-                        wx_data0.sky_condition = skyjoin + skysep + skyjoin1 + skyjoin2;
+                        wx_data0.sky_condition += " " + rndPoint.sky_condition.Substring(rndPoint.sky_condition.Length - 6, 3) + filelvl.ToString().PadLeft(3, '0');
                     }
                 }
                 else if (wx_data0.sky_condition.Length < 6)
