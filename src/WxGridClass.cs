@@ -975,38 +975,38 @@ namespace P3DWX
         {
             List<int[]> windsaloftCorr = new List<int[]>();
             int windsaloftStep = 12;
-            int windsaloftHumidity = 6;
+            int windsaloftSpeedStep = 6;
             windsaloftCorr.Add(windsaloft[0]);
             int windsaloftBeforeHeight = windsaloft[0][0];
             int windsaloftBeforeDir = windsaloft[0][2];
-            int windsaloftBeforeHumidity = windsaloft[0][3];
+            int windsaloftBeforeSpeed = windsaloft[0][3];
             for (int i = 1; i < windsaloft.Count(); i++)
             {
                 int windsaloftCurrentHeight = windsaloft[i][0];
                 int windsaloftCurrentDir = windsaloft[i][2];
-                int windsaloftCurrentHumidity = windsaloft[i][3];
+                int windsaloftCurrentSpeed = windsaloft[i][3];
                 int windsaloftTransitionDir = windsaloftCurrentDir;
-                int windsaloftTransitionHumidity = windsaloftCurrentHumidity;
-                int windsaloftTransitionSpeed = windsaloft[i][1];
+                int windsaloftTransitionSpeed = windsaloftCurrentSpeed;
+                int windsaloftTransitionTemp = windsaloft[i][1];
 
                 if (GeoClass.BearingDiffAbs(windsaloftCurrentDir, windsaloftBeforeDir) > ((windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftStep))
                 {
                     windsaloftTransitionDir = GeoClass.BearingDiff(windsaloftCurrentDir, windsaloftBeforeDir) > 180 ? GeoClass.BearingSub(windsaloftBeforeDir, (windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftStep) : GeoClass.BearingAdd(windsaloftBeforeDir, (windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftStep);
                 }
 
-                if (windsaloftCurrentHumidity >= windsaloftBeforeHumidity && windsaloftCurrentHumidity - windsaloftBeforeHumidity > (windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftHumidity)
+                if (windsaloftCurrentSpeed >= windsaloftBeforeSpeed && windsaloftCurrentSpeed - windsaloftBeforeSpeed > (windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftSpeedStep)
                 {
-                    windsaloftTransitionHumidity = windsaloftBeforeHumidity + ((windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftHumidity);
+                    windsaloftTransitionSpeed = windsaloftBeforeSpeed + ((windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftSpeedStep);
                 }
-                else if (windsaloftCurrentHumidity < windsaloftBeforeHumidity && windsaloftBeforeHumidity - windsaloftCurrentHumidity > (windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftHumidity)
+                else if (windsaloftCurrentSpeed < windsaloftBeforeSpeed && windsaloftBeforeSpeed - windsaloftCurrentSpeed > (windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftSpeedStep)
                 {
-                    windsaloftTransitionHumidity = Math.Max(0, windsaloftBeforeHumidity - ((windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftHumidity));
+                    windsaloftTransitionSpeed = Math.Max(0, windsaloftBeforeSpeed - ((windsaloftCurrentHeight - windsaloftBeforeHeight) / 10 * windsaloftSpeedStep));
                 }
 
-                windsaloftCorr.Add(new int[] { windsaloftCurrentHeight, windsaloftTransitionSpeed, windsaloftTransitionDir, windsaloftTransitionHumidity });
+                windsaloftCorr.Add(new int[] { windsaloftCurrentHeight, windsaloftTransitionTemp, windsaloftTransitionDir, windsaloftTransitionSpeed });
                 windsaloftBeforeHeight = windsaloftCurrentHeight;
                 windsaloftBeforeDir = windsaloftTransitionDir;
-                windsaloftBeforeHumidity = windsaloftTransitionHumidity;
+                windsaloftBeforeSpeed = windsaloftTransitionSpeed;
             }
 
             return windsaloftCorr;
@@ -1027,22 +1027,22 @@ namespace P3DWX
             int i = 0;
             while (i < _aloftlevelsSimu.Count())
             {
-                int arspeed;
+                int artemp;
                 int ardir;
-                int arhumidity;
+                int arspeed;
                 if (wxSelect.Exists(n => n[0] == _aloftlevelsSimu[i]))
                 {
-                    int[] witarr = wxSelect.Find(n => n[0] == _aloftlevelsSimu[i]);
-                    arspeed = witarr[1];
-                    ardir = witarr[2];
-                    arhumidity = witarr[3];
+                    int[] levelarr = wxSelect.Find(n => n[0] == _aloftlevelsSimu[i]);
+                    artemp = levelarr[1];
+                    ardir = levelarr[2];
+                    arspeed = levelarr[3];
                 }
                 else
                 {
                     int[] belowarr = wxSelect.FindLast(n => n[0] < _aloftlevelsSimu[i]);
                     int[] abovearr = wxSelect.Find(n => n[0] > _aloftlevelsSimu[i]);
-                    arhumidity = (int)Math.Round((double)(abovearr[3] - belowarr[3]) / (abovearr[0] - belowarr[0]) * (_aloftlevelsSimu[i] - belowarr[0]) + belowarr[3]);
-                    arspeed = (int)Math.Round((double)(abovearr[1] - belowarr[1]) / (abovearr[0] - belowarr[0]) * (_aloftlevelsSimu[i] - belowarr[0]) + belowarr[1]);
+                    arspeed = (int)Math.Round((double)(abovearr[3] - belowarr[3]) / (abovearr[0] - belowarr[0]) * (_aloftlevelsSimu[i] - belowarr[0]) + belowarr[3]);
+                    artemp = (int)Math.Round((double)(abovearr[1] - belowarr[1]) / (abovearr[0] - belowarr[0]) * (_aloftlevelsSimu[i] - belowarr[0]) + belowarr[1]);
                     if (GeoClass.BearingDiff(abovearr[2], belowarr[2]) <= 180)
                     {
                         int transitionalarr_dir = GeoClass.BearingDiff(abovearr[2], belowarr[2]);
@@ -1055,7 +1055,7 @@ namespace P3DWX
                     }
                 }
 
-                wxOutput.Add(new int[] { _aloftlevelsSimu[i], arspeed, ardir, arhumidity });
+                wxOutput.Add(new int[] { _aloftlevelsSimu[i], artemp, ardir, arspeed });
                 i++;
             }
 
@@ -1118,13 +1118,13 @@ namespace P3DWX
             {
                 double yvelU = 0;
                 double xvelU = 0;
-                double humidity = 0;
+                double temp = 0;
                 for (int i = 0; i < wxData.Count; i++)
                 {
                     List<int[]> windsaloftData = wxData[i].winds_aloft_simu;
                     yvelU = yvelU + (weights[i] * (Math.Cos(GeoClass.ToRad(windsaloftData[k][2])) * windsaloftData[k][3]));
                     xvelU = xvelU + (weights[i] * (Math.Sin(GeoClass.ToRad(windsaloftData[k][2])) * windsaloftData[k][3]));
-                    humidity = humidity + (weights[i] * windsaloftData[k][1]);
+                    temp = temp + (weights[i] * windsaloftData[k][1]);
                 }
 
                 double xvel = xvelU / weighting.sum_weights;
@@ -1165,9 +1165,9 @@ namespace P3DWX
                     dir = 360 - GeoClass.ToDeg(Math.Atan(Math.Abs(xvel) / Math.Abs(yvel)));
                 }
 
-                double arsead = humidity / weighting.sum_weights;
+                double artemp = temp / weighting.sum_weights;
 
-                outputarr.Add(new int[] { _aloftlevelsSimu[k], (int)Math.Round(arsead), (int)Math.Round(dir), (int)Math.Round(vel) });
+                outputarr.Add(new int[] { _aloftlevelsSimu[k], (int)Math.Round(artemp), (int)Math.Round(dir), (int)Math.Round(vel) });
             }
 
             return outputarr;
