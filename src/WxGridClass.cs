@@ -930,7 +930,7 @@ namespace P3DWX
 
         private string StretchSkyString(string sky)
         {
-            string strtechedSky = string.Empty;
+            string stretchedSky = string.Empty;
             if (sky.Length > 1)
             {
                 string[] splitSky = sky.Split(' ');
@@ -964,11 +964,11 @@ namespace P3DWX
 
                 for (int i = 0; i < splitSky.Count(); i++)
                 {
-                    strtechedSky += splitSky[i] + " ";
+                    stretchedSky += splitSky[i] + " ";
                 }
             }
 
-            return strtechedSky.Trim();
+            return stretchedSky.Trim();
         }
 
         private List<int[]> LimitWindsAloftTransitions(List<int[]> windsaloft)
@@ -1288,8 +1288,8 @@ namespace P3DWX
                 else
                 {
                     gribDatetimeHour = "18";
-                    DateTime hlpdt = _datetime.AddDays(-1);
-                    gribDay = hlpdt.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+                    DateTime previousDay = _datetime.AddDays(-1);
+                    gribDay = previousDay.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 }
 
                 DateTime todaydt = DateTime.UtcNow;
@@ -1320,45 +1320,45 @@ namespace P3DWX
                 Grib2Input g2Input = new Grib2Input(stream);
                 g2Input.scan(false, false);
                 Grib2Data g2Data = new Grib2Data(stream);
-                bool coordocalc = false;
-                int coordowx = 3;
+                bool pointsListed = false;
+                int recordColumn = 3;
                 foreach (Grib2Record g2Rec in g2Input.Records)
                 {
                     float[] data = g2Data.getData(g2Rec.getGdsOffset(), g2Rec.getPdsOffset());
 
-                    int coordoye = 0;
-                    int coordo2 = 0;
-                    double coordol2 = (g2Rec.GDS.Lo2 >= 180 && g2Rec.GDS.Lo1 < 180) ? g2Rec.GDS.Lo2 : (((g2Rec.GDS.Lo2 + 180) % 360) - 180);
+                    int dataIndex = 0;
+                    int pointIndex = 0;
+                    double lastLon = (g2Rec.GDS.Lo2 >= 180 && g2Rec.GDS.Lo1 < 180) ? g2Rec.GDS.Lo2 : (((g2Rec.GDS.Lo2 + 180) % 360) - 180);
                     if (g2Rec.Is.Discipline == 0)
                     {
                         for (double lat = g2Rec.GDS.La1; lat <= g2Rec.GDS.La2; lat += g2Rec.GDS.Dy)
                         {
                             double lon = ((g2Rec.GDS.Lo1 + 180) % 360) - 180;
-                            while (lon <= coordol2)
+                            while (lon <= lastLon)
                             {
                                 double lon2 = (g2Rec.GDS.Lo2 >= 180 && g2Rec.GDS.Lo1 < 180) ? (((lon + 180) % 360) - 180) : lon;
                                 if (GeoClass.Dist(aclat, aclon, lat, lon2) <= radius)
                                 {
-                                    if (!coordocalc)
+                                    if (!pointsListed)
                                     {
-                                        double[] newlist = new double[g2Input.Records.Count + coordowx];
-                                        newlist[0] = coordoye + 1;
-                                        newlist[1] = lat;
-                                        newlist[2] = lon2;
-                                        wxPoints.Add(newlist);
+                                        double[] newPoint = new double[g2Input.Records.Count + recordColumn];
+                                        newPoint[0] = dataIndex + 1;
+                                        newPoint[1] = lat;
+                                        newPoint[2] = lon2;
+                                        wxPoints.Add(newPoint);
                                     }
 
-                                    wxPoints[coordo2][coordowx] = data[coordoye];
-                                    coordo2++;
+                                    wxPoints[pointIndex][recordColumn] = data[dataIndex];
+                                    pointIndex++;
                                 }
 
-                                coordoye++;
+                                dataIndex++;
                                 lon += g2Rec.GDS.Dx;
                             }
                         }
 
-                        coordocalc = true;
-                        coordowx++;
+                        pointsListed = true;
+                        recordColumn++;
                     }
                 }
 
@@ -1520,71 +1520,71 @@ namespace P3DWX
                 }
 
                 StreamReader zippedStreamDecompressed = new StreamReader(new GZipStream(File.OpenRead(noaaMetarZip), CompressionMode.Decompress));
-                string[] s8 = zippedStreamDecompressed.ReadToEnd().Split('\n');
+                string[] metarLines = zippedStreamDecompressed.ReadToEnd().Split('\n');
                 zippedStreamDecompressed.Close();
 
                 ConcurrentQueue<WxStruct> concurrentMetarRows = new ConcurrentQueue<WxStruct>();
                 ConcurrentQueue<WxStruct> concurrentAllRows = new ConcurrentQueue<WxStruct>();
 
-                Parallel.ForEach(Partitioner.Create(0, s8.Length), range =>
+                Parallel.ForEach(Partitioner.Create(0, metarLines.Length), range =>
                 {
                     for (int i = range.Item1; i < range.Item2; i++)
                         {
                             WxStruct wxRow = new WxStruct();
-                            string[] s41 = s8[i].Split(',');
+                            string[] metarFields = metarLines[i].Split(',');
                             try
                             {
-                                wxRow.station_id = s41[1];
-                                wxRow.raw_text = s41[0];
-                                wxRow.raw_time = s41[2];
-                                wxRow.lat = (float)double.Parse(s41[3], CultureInfo.InvariantCulture);
-                                wxRow.lon = (float)double.Parse(s41[4], CultureInfo.InvariantCulture);
+                                wxRow.station_id = metarFields[1];
+                                wxRow.raw_text = metarFields[0];
+                                wxRow.raw_time = metarFields[2];
+                                wxRow.lat = (float)double.Parse(metarFields[3], CultureInfo.InvariantCulture);
+                                wxRow.lon = (float)double.Parse(metarFields[4], CultureInfo.InvariantCulture);
                                 concurrentAllRows.Enqueue(wxRow);
 
                                 if (GeoClass.Dist(aclat, aclon, wxRow.lat, wxRow.lon) <= radius)
                                 {
-                                    wxRow.temp_c = Convert.ToInt32(double.Parse(s41[5], CultureInfo.InvariantCulture));
-                                    wxRow.dewpoint_c = Convert.ToInt32(double.Parse(s41[6], CultureInfo.InvariantCulture));
-                                    wxRow.wind_vrb = s41[7] == "VRB";
-                                    wxRow.wind_dir_degrees = !wxRow.wind_vrb ? int.Parse(s41[7]) : 0;
-                                    wxRow.wind_speed_kt = s41[8] != string.Empty ? int.Parse(s41[8]) : 0;
-                                    wxRow.humidity = (int)Math.Round(6.112 * Math.Exp(17.62 * double.Parse(s41[6], CultureInfo.InvariantCulture) / (243.12 + double.Parse(s41[6], CultureInfo.InvariantCulture))) / (6.112 * Math.Exp(17.62 * double.Parse(s41[5], CultureInfo.InvariantCulture) / (243.12 + double.Parse(s41[5], CultureInfo.InvariantCulture)))) * 100, 0);
+                                    wxRow.temp_c = Convert.ToInt32(double.Parse(metarFields[5], CultureInfo.InvariantCulture));
+                                    wxRow.dewpoint_c = Convert.ToInt32(double.Parse(metarFields[6], CultureInfo.InvariantCulture));
+                                    wxRow.wind_vrb = metarFields[7] == "VRB";
+                                    wxRow.wind_dir_degrees = !wxRow.wind_vrb ? int.Parse(metarFields[7]) : 0;
+                                    wxRow.wind_speed_kt = metarFields[8] != string.Empty ? int.Parse(metarFields[8]) : 0;
+                                    wxRow.humidity = (int)Math.Round(6.112 * Math.Exp(17.62 * double.Parse(metarFields[6], CultureInfo.InvariantCulture) / (243.12 + double.Parse(metarFields[6], CultureInfo.InvariantCulture))) / (6.112 * Math.Exp(17.62 * double.Parse(metarFields[5], CultureInfo.InvariantCulture) / (243.12 + double.Parse(metarFields[5], CultureInfo.InvariantCulture)))) * 100, 0);
 
                                     // Add variance to metar
                                     Match varsMatch = Regex.Match(wxRow.raw_text, @"\b(\d\d\d)V(\d\d\d)\b");
                                     wxRow.wind_variance = varsMatch.Success ? GeoClass.BearingDiffAbs(int.Parse(varsMatch.Groups[1].Value), int.Parse(varsMatch.Groups[2].Value)) : 0;
 
-                                    wxRow.wind_gusts = s41[9] != string.Empty ? int.Parse(s41[9]) : 0;
-                                    wxRow.visibility_statute_mi = s41[10].Contains("+") ? _maxSurfaceVis : Math.Min((float)double.Parse(s41[10], CultureInfo.InvariantCulture), _maxSurfaceVis);
-                                    wxRow.altim_in_hg = (float)double.Parse(s41[11], CultureInfo.InvariantCulture);
-                                    wxRow.wx_string = s41[21];
+                                    wxRow.wind_gusts = metarFields[9] != string.Empty ? int.Parse(metarFields[9]) : 0;
+                                    wxRow.visibility_statute_mi = metarFields[10].Contains("+") ? _maxSurfaceVis : Math.Min((float)double.Parse(metarFields[10], CultureInfo.InvariantCulture), _maxSurfaceVis);
+                                    wxRow.altim_in_hg = (float)double.Parse(metarFields[11], CultureInfo.InvariantCulture);
+                                    wxRow.wx_string = metarFields[21];
                                     wxRow.sky_condition = string.Empty;
-                                    if (s41[22] != string.Empty)
+                                    if (metarFields[22] != string.Empty)
                                     {
-                                        wxRow.sky_condition = s41[22];
+                                        wxRow.sky_condition = metarFields[22];
                                     }
 
-                                    if (s41[23] != string.Empty)
+                                    if (metarFields[23] != string.Empty)
                                     {
-                                        wxRow.sky_condition += s41[23].PadLeft(5, '0').Substring(0, 3);
+                                        wxRow.sky_condition += metarFields[23].PadLeft(5, '0').Substring(0, 3);
                                     }
 
-                                    if (s41[24] != string.Empty)
+                                    if (metarFields[24] != string.Empty)
                                     {
-                                        wxRow.sky_condition += " " + s41[24] + s41[25].PadLeft(5, '0').Substring(0, 3);
+                                        wxRow.sky_condition += " " + metarFields[24] + metarFields[25].PadLeft(5, '0').Substring(0, 3);
                                     }
 
-                                    if (s41[26] != string.Empty)
+                                    if (metarFields[26] != string.Empty)
                                     {
-                                        wxRow.sky_condition += " " + s41[26] + s41[27].PadLeft(5, '0').Substring(0, 3);
+                                        wxRow.sky_condition += " " + metarFields[26] + metarFields[27].PadLeft(5, '0').Substring(0, 3);
                                     }
 
-                                    if (s41[28] != string.Empty)
+                                    if (metarFields[28] != string.Empty)
                                     {
-                                        wxRow.sky_condition += " " + s41[28] + s41[29].PadLeft(5, '0').Substring(0, 3);
+                                        wxRow.sky_condition += " " + metarFields[28] + metarFields[29].PadLeft(5, '0').Substring(0, 3);
                                     }
 
-                                    wxRow.elevation_m = int.Parse(s41[43]);
+                                    wxRow.elevation_m = int.Parse(metarFields[43]);
                                     wxRow.dist_from_ac = 0;
 
                                     if (wxRow.elevation_m != 9999)
@@ -1772,7 +1772,7 @@ namespace P3DWX
         private List<WxStruct> FetchWxDataCloneRouteMetar(List<WxStruct> wxData)
         {
             WxStruct wxRow = new WxStruct();
-            WxStruct parptdat = new WxStruct();
+            WxStruct airportRow = new WxStruct();
             string[] importantrows = new string[] { _ades, _adep };
 
             for (int i = 0; i < 2; i++)
@@ -1780,13 +1780,13 @@ namespace P3DWX
                 string airport = importantrows[i];
                 if (airport != string.Empty && wxData.Exists(j => j.station_id == airport))
                 {
-                    parptdat = wxData.Find(j => j.station_id == airport);
+                    airportRow = wxData.Find(j => j.station_id == airport);
                     for (int k = 0; k < wxData.Count; k++)
                     {
                         wxRow = wxData[k];
-                        if (GeoClass.Dist(wxRow.lat, wxRow.lon, parptdat.lat, parptdat.lon) < 200)
+                        if (GeoClass.Dist(wxRow.lat, wxRow.lon, airportRow.lat, airportRow.lon) < 200)
                         {
-                            wxRow.visibility_statute_mi = parptdat.visibility_statute_mi;
+                            wxRow.visibility_statute_mi = airportRow.visibility_statute_mi;
                             wxData[k] = wxRow;
                         }
                     }
@@ -1800,50 +1800,50 @@ namespace P3DWX
         {
             for (int i = 0; i < wxMetar.Count; i++)
             {
-                WxStruct wx_data0 = wxMetar[i];
-                WxStruct rndPoint = FetchWxDataNearest(wxGrib, wx_data0.lat, wx_data0.lon, 1)[0];
-                wx_data0.winds_aloft_grib_station_id = rndPoint.station_id;
+                WxStruct metarRow = wxMetar[i];
+                WxStruct gribPoint = FetchWxDataNearest(wxGrib, metarRow.lat, metarRow.lon, 1)[0];
+                metarRow.winds_aloft_grib_station_id = gribPoint.station_id;
 
                 // Shift the GRIB cloud levels by the elevation difference to the station
-                double elevDiff = Convert.ToInt32((rndPoint.elevation_m - wx_data0.elevation_m) * 0.0328084);
-                string stflg = rndPoint.cloud_ttlvl.Substring(0, 2);
-                int filelvl = Math.Max(0, int.Parse(rndPoint.cloud_ttlvl.Substring(2, 3)) + (int)elevDiff);
-                wx_data0.cloud_ttlvl = stflg + filelvl.ToString().PadLeft(3, '0');
-                if (rndPoint.sky_condition != string.Empty && wx_data0.sky_condition.Length > 5)
+                double elevDiff = Convert.ToInt32((gribPoint.elevation_m - metarRow.elevation_m) * 0.0328084);
+                string cloudType = gribPoint.cloud_ttlvl.Substring(0, 2);
+                int shiftedLvl = Math.Max(0, int.Parse(gribPoint.cloud_ttlvl.Substring(2, 3)) + (int)elevDiff);
+                metarRow.cloud_ttlvl = cloudType + shiftedLvl.ToString().PadLeft(3, '0');
+                if (gribPoint.sky_condition != string.Empty && metarRow.sky_condition.Length > 5)
                 {
-                    if (int.Parse(rndPoint.sky_condition.Substring(rndPoint.sky_condition.LastIndexOf(' ') + 1).Substring(3, 3)) > int.Parse(rndPoint.cloud_ttlvl.Substring(2, 3)) &&
-                        int.Parse(wx_data0.sky_condition.Substring(wx_data0.sky_condition.LastIndexOf(' ') + 1).Substring(3, 3)) <= int.Parse(wx_data0.cloud_ttlvl.Substring(2, 3)))
+                    if (int.Parse(gribPoint.sky_condition.Substring(gribPoint.sky_condition.LastIndexOf(' ') + 1).Substring(3, 3)) > int.Parse(gribPoint.cloud_ttlvl.Substring(2, 3)) &&
+                        int.Parse(metarRow.sky_condition.Substring(metarRow.sky_condition.LastIndexOf(' ') + 1).Substring(3, 3)) <= int.Parse(metarRow.cloud_ttlvl.Substring(2, 3)))
                     {
-                        filelvl = Math.Max(0, int.Parse(rndPoint.sky_condition.Substring(rndPoint.sky_condition.Length - 3, 3)) + (int)elevDiff);
-                        wx_data0.sky_condition += " " + rndPoint.sky_condition.Substring(rndPoint.sky_condition.Length - 6, 3) + filelvl.ToString().PadLeft(3, '0');
+                        shiftedLvl = Math.Max(0, int.Parse(gribPoint.sky_condition.Substring(gribPoint.sky_condition.Length - 3, 3)) + (int)elevDiff);
+                        metarRow.sky_condition += " " + gribPoint.sky_condition.Substring(gribPoint.sky_condition.Length - 6, 3) + shiftedLvl.ToString().PadLeft(3, '0');
                     }
                 }
-                else if (wx_data0.sky_condition.Length < 6)
+                else if (metarRow.sky_condition.Length < 6)
                 {
-                    if (wx_data0.sky_condition != "SKC" && rndPoint.sky_condition != string.Empty)
+                    if (metarRow.sky_condition != "SKC" && gribPoint.sky_condition != string.Empty)
                     {
-                        int skyPerfect = wx_data0.sky_condition == "CLR" ? 120 : 50;
+                        int skyPerfect = metarRow.sky_condition == "CLR" ? 120 : 50;
 
-                        wx_data0.sky_condition = string.Empty;
-                        foreach (string l in rndPoint.sky_condition.Split(' '))
+                        metarRow.sky_condition = string.Empty;
+                        foreach (string layer in gribPoint.sky_condition.Split(' '))
                         {
-                            int l3 = int.Parse(l.Substring(3, 3)) + (int)elevDiff;
+                            int layerLvl = int.Parse(layer.Substring(3, 3)) + (int)elevDiff;
 
-                            if (l3 >= skyPerfect)
+                            if (layerLvl >= skyPerfect)
                             {
-                                wx_data0.sky_condition += " " + l.Substring(0, 3) + l3.ToString().PadLeft(3, '0');
+                                metarRow.sky_condition += " " + layer.Substring(0, 3) + layerLvl.ToString().PadLeft(3, '0');
                             }
                         }
 
-                        wx_data0.sky_condition = wx_data0.sky_condition.Trim();
+                        metarRow.sky_condition = metarRow.sky_condition.Trim();
                     }
                     else
                     {
-                        wx_data0.sky_condition = string.Empty;
+                        metarRow.sky_condition = string.Empty;
                     }
                 }
 
-                wxMetar[i] = wx_data0;
+                wxMetar[i] = metarRow;
             }
 
             List<WxStruct> wxNew = new List<WxStruct>(wxMetar);
