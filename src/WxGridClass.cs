@@ -1363,9 +1363,9 @@ namespace P3DWX
                 }
 
                 stream.Close();
-                DateTime gribTime2 = DateTime.ParseExact(gribDay + gribDatetimeHour, "yyyyMMddHH", CultureInfo.InvariantCulture);
-                gribTime2 = gribTime2.AddHours(Convert.ToDouble(gribTime));
-                string gribTime3 = gribTime2.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
+                DateTime gribValidTime = DateTime.ParseExact(gribDay + gribDatetimeHour, "yyyyMMddHH", CultureInfo.InvariantCulture);
+                gribValidTime = gribValidTime.AddHours(Convert.ToDouble(gribTime));
+                string gribRawTime = gribValidTime.ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
                 WxStruct[] wxGribCs = new WxStruct[wxPoints.Count];
 
                 Parallel.ForEach(Partitioner.Create(0, wxGribCs.Length), range =>
@@ -1375,7 +1375,7 @@ namespace P3DWX
                             WxStruct wxRow = new WxStruct()
                             {
                                 station_id = wxPoints[i][0].ToString().PadLeft(5, '0'),
-                                raw_time = gribTime3,
+                                raw_time = gribRawTime,
                                 lat = (float)wxPoints[i][1],
                                 lon = (float)wxPoints[i][2],
                                 temp_c = Convert.ToInt32(wxPoints[i][87] - 273.15),
