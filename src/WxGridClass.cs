@@ -1389,7 +1389,7 @@ namespace P3DWX
                                 altim_in_hg = (float)Math.Round(wxPoints[i][3] * 0.0002953, 2),
                                 elevation_m = Convert.ToInt32(wxPoints[i][85]),
                                 dist_from_ac = 0,
-                                humidity = (int)Math.Round(6.112 * Math.Exp(17.62 * (wxPoints[i][88] - 273.15) / ((wxPoints[i][88] - 273.15) + 243.12)) / (6.112 * Math.Exp(17.62 * (wxPoints[i][87] - 273.15) / ((wxPoints[i][87] - 273.15) + 243.12))) * 100, 0),
+                                humidity = WxClass.Humidity(wxPoints[i][87] - 273.15, wxPoints[i][88] - 273.15),
                                 wx_string = ((int)wxPoints[i][gribTime == "000" ? 95 : 98] < (int)TsGeneralThreshold ? string.Empty : (int)wxPoints[i][gribTime == "000" ? 96 : 99] > -15 ? "TS" : string.Empty) + ((int)wxPoints[i][gribTime == "000" ? 93 : 96] == 1 ? "RA" : string.Empty) + ((int)wxPoints[i][gribTime == "000" ? 92 : 95] == 1 ? "SN" : string.Empty),
                             };
 
@@ -1548,7 +1548,7 @@ namespace P3DWX
                                     wxRow.wind_vrb = metarFields[7] == "VRB";
                                     wxRow.wind_dir_degrees = !wxRow.wind_vrb ? int.Parse(metarFields[7]) : 0;
                                     wxRow.wind_speed_kt = metarFields[8] != string.Empty ? int.Parse(metarFields[8]) : 0;
-                                    wxRow.humidity = (int)Math.Round(6.112 * Math.Exp(17.62 * double.Parse(metarFields[6], CultureInfo.InvariantCulture) / (243.12 + double.Parse(metarFields[6], CultureInfo.InvariantCulture))) / (6.112 * Math.Exp(17.62 * double.Parse(metarFields[5], CultureInfo.InvariantCulture) / (243.12 + double.Parse(metarFields[5], CultureInfo.InvariantCulture)))) * 100, 0);
+                                    wxRow.humidity = WxClass.Humidity(double.Parse(metarFields[5], CultureInfo.InvariantCulture), double.Parse(metarFields[6], CultureInfo.InvariantCulture));
 
                                     // Add variance to metar
                                     Match varsMatch = Regex.Match(wxRow.raw_text, @"\b(\d\d\d)V(\d\d\d)\b");
